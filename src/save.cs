@@ -317,7 +317,10 @@ namespace FO4FaceRipper
             {
                 writeField(c_t, c_d);
                 if (rpos() == limit)
+                {
+                    c_t = "KILL";
                     return;
+                }
                 readField();
             }
         }
