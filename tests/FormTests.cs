@@ -41,11 +41,13 @@ namespace FO4FaceRipper.Tests
         }
         /// <summary>
         /// Clicks a button and returns the texts of the message boxes that it shows, each closed
-        /// by a timer from inside the box's modal loop.
+        /// by a timer from inside the box's modal loop, and disposed here rather than by a
+        /// finalizer while Mono shuts down.
         /// </summary>
         private List<string> click(string button)
         {
             List<string> shown = new List<string>();
+            List<Form> boxes = new List<Form>();
             FieldInfo text = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic)
                 .GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
             using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 20 })
@@ -55,12 +57,14 @@ namespace FO4FaceRipper.Tests
                     foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().DeclaringType == typeof(MessageBox)).ToList())
                     {
                         shown.Add((string)text.GetValue(box));
+                        boxes.Add(box);
                         box.Close();
                     }
                 };
                 timer.Start();
                 ((Button)form.Controls[button]).PerformClick();
             }
+            boxes.ForEach(box => box.Dispose());
             return shown;
         }
         private List<string> load(string row, string path, string id)
