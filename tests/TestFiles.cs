@@ -41,7 +41,7 @@ namespace FO4FaceRipper.Tests
         /// <summary>
         /// A zlib stream: 2 header bytes, deflate data and the Adler-32 of the data.
         /// </summary>
-        public static byte[] zlib(byte[] data)
+        private static byte[] zlib(byte[] data)
         {
             MemoryStream m = new MemoryStream();
             m.Write(new byte[] { 0x78, 0x9C }, 0, 2);
@@ -58,7 +58,7 @@ namespace FO4FaceRipper.Tests
             m.Write(BitConverter.GetBytes((b << 16) | a).Reverse().ToArray(), 0, 4);
             return m.ToArray();
         }
-        public static byte[] inflate(byte[] data)
+        private static byte[] inflate(byte[] data)
         {
             MemoryStream m = new MemoryStream();
             new DeflateStream(new MemoryStream(data, 2, data.Length - 2), CompressionMode.Decompress).CopyTo(m);
