@@ -760,7 +760,14 @@ namespace FO4FaceRipper
             if (l > 0)
             {
                 byte[] br = new byte[l];
-                a.Read(br, 0, (int)l);
+                // A stream such as a DeflateStream may return fewer bytes than asked for in one
+                // read, so reading goes on until l bytes are in or the stream ends.
+                int n = 0;
+                int r;
+                while (n < l && (r = a.Read(br, n, (int)l - n)) > 0)
+                {
+                    n += r;
+                }
                 b.Write(br, 0, (int)l);
             }
         }
@@ -914,6 +921,7 @@ namespace FO4FaceRipper
                 }
                 else
                 {
+                    fs.Close();
                     MessageBox.Show("Failed to load plugin.");
                     return;
                 }
@@ -1026,6 +1034,7 @@ namespace FO4FaceRipper
                             }
                             else
                             {
+                                fs.Close();
                                 MessageBox.Show("Failed to decode face.");
                                 return;
                             }
@@ -1035,6 +1044,7 @@ namespace FO4FaceRipper
                     rskip(fsize);
                 }
             }
+            fs.Close();
             MessageBox.Show("Failed to read save.");
         }
     }
