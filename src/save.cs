@@ -75,7 +75,7 @@ namespace FO4FaceRipper
         {
             return System.Text.Encoding.Default.GetString(br.ReadBytes(l));
         }
-        private byte[] readString(string s)
+        private byte[] getBytes(string s)
         {
             return System.Text.Encoding.Default.GetBytes(s);
         }
@@ -277,15 +277,15 @@ namespace FO4FaceRipper
         {
             if (b.Length >= 32767)
             {
-                bw.Write(readString("XXXX"));
+                bw.Write(getBytes("XXXX"));
                 bw.Write((ushort)4);
                 bw.Write((uint)b.Length);
-                bw.Write(readString(t));
+                bw.Write(getBytes(t));
                 bw.Write((ushort)0);
             }
             else
             {
-                bw.Write(readString(t));
+                bw.Write(getBytes(t));
                 bw.Write((ushort)b.Length);
             }
             bw.Write(b);
@@ -452,12 +452,12 @@ namespace FO4FaceRipper
                 skipWhile("MSDK MSDV", limit);
 
                 uint s;
-                long flag_src;
+                long fmri_src;
                 s = src.br.ReadUInt32();
                 // FMRI/FMRS pairs come before TETI in the source but are written after MRSV. Their
                 // position is noted so they can be reread later, and each pair of 4 + 36 bytes is
                 // skipped for now.
-                flag_src = src.rpos();
+                fmri_src = src.rpos();
                 src.rskip(s * 40);
 
                 copyTilNext("TETI", limit);
@@ -491,7 +491,7 @@ namespace FO4FaceRipper
 
 
                 copyTilNext("FMRI", limit);
-                src.rmove(flag_src);
+                src.rmove(fmri_src);
                 pnams = s;
                 while (pnams-- > 0)
                 {
@@ -759,16 +759,16 @@ namespace FO4FaceRipper
         {
             if (l > 0)
             {
-                byte[] br = new byte[l];
+                byte[] buffer = new byte[l];
                 // A stream such as a DeflateStream may return fewer bytes than asked for in one
                 // read, so reading goes on until l bytes are in or the stream ends.
                 int n = 0;
                 int r;
-                while (n < l && (r = a.Read(br, n, (int)l - n)) > 0)
+                while (n < l && (r = a.Read(buffer, n, (int)l - n)) > 0)
                 {
                     n += r;
                 }
-                b.Write(br, 0, (int)l);
+                b.Write(buffer, 0, (int)l);
             }
         }
 
