@@ -73,11 +73,11 @@ namespace FO4FaceRipper
         }
         private string readString(int l)
         {
-            return System.Text.Encoding.Default.GetString(br.ReadBytes(l));
+            return Encoding.Default.GetString(br.ReadBytes(l));
         }
         private byte[] getBytes(string s)
         {
-            return System.Text.Encoding.Default.GetBytes(s);
+            return Encoding.Default.GetBytes(s);
         }
         public uint getSize()
         {
@@ -155,7 +155,6 @@ namespace FO4FaceRipper
             if ((cflags & 18432) == 18432)
             {
                 br.ReadByte(); //flags
-                long pos = rpos();
 
                 Log.WriteLine("[HCLF: Hair Color]");
                 Log.WriteLine("FORM: " + refform());
@@ -370,7 +369,7 @@ namespace FO4FaceRipper
             }
             else
             {
-                limit = (uint)((ulong)esp_npc_sz + (ulong)esp_npc_p);
+                limit = (uint)(esp_npc_sz + esp_npc_p);
             }
 
             if (src.fsizec == 0)
@@ -561,8 +560,8 @@ namespace FO4FaceRipper
             // final size keeps this record's prefix and appends the source's tail. Example:
             // getSize 300, offset_face_start 80 and a source tail of 250 give 300 - 220 + 250 =
             // 330.
-            uint my_sz = (uint)((ulong)getSize() - (ulong)offset_face_start);
-            uint new_sz = (uint)((ulong)src.getSize() - (ulong)src.offset_face_start);
+            uint my_sz = (uint)(getSize() - offset_face_start);
+            uint new_sz = (uint)(src.getSize() - src.offset_face_start);
             uint final_sz = getSize() - my_sz + new_sz;
             uint final_sz_c = 0;
             // The size and compressed size are written as two uints to match the 0x89 type byte. A
@@ -592,7 +591,7 @@ namespace FO4FaceRipper
                 src.br = new BinaryReader(src.fs);
                 src.rmove((src.offset_size + src.fsize_sz) + src.offset_face_start);
             }
-            streamCopy(src.br.BaseStream, nfs, (uint)new_sz);
+            streamCopy(src.br.BaseStream, nfs, new_sz);
 
             br = new BinaryReader(fs);
             // Resumes the original file right after this record's stored bytes. fsize is the
@@ -606,7 +605,7 @@ namespace FO4FaceRipper
             // uints, minus the width of the old size fields. Example: fsize 100, final_sz 120 and
             // fsize_sz 2 give 20 + 8 - 2 = 26.
             int off_mod = (int)((final_sz - fsize) + 8 - fsize_sz);
-            if ((ulong)offset1 > (ulong)offset_size)
+            if (offset1 > offset_size)
             {
                 bw.Write((uint)(offset1 + off_mod));
             }
@@ -614,7 +613,7 @@ namespace FO4FaceRipper
             {
                 bw.Write(offset1);
             }
-            if ((ulong)offset2 > (ulong)offset_size)
+            if (offset2 > offset_size)
             {
                 bw.Write((uint)(offset2 + off_mod));
             }
@@ -622,7 +621,7 @@ namespace FO4FaceRipper
             {
                 bw.Write(offset2);
             }
-            if ((ulong)offset3 > (ulong)offset_size)
+            if (offset3 > offset_size)
             {
                 bw.Write((uint)(offset3 + off_mod));
             }
@@ -630,7 +629,7 @@ namespace FO4FaceRipper
             {
                 bw.Write(offset3);
             }
-            if ((ulong)offset4 > (ulong)offset_size)
+            if (offset4 > offset_size)
             {
                 bw.Write((uint)(offset4 + off_mod));
             }
@@ -638,7 +637,7 @@ namespace FO4FaceRipper
             {
                 bw.Write(offset4);
             }
-            if ((ulong)offset5 > (ulong)offset_size)
+            if (offset5 > offset_size)
             {
                 bw.Write((uint)(offset5 + off_mod));
             }
@@ -646,7 +645,7 @@ namespace FO4FaceRipper
             {
                 bw.Write(offset5);
             }
-            if ((ulong)offset6 > (ulong)offset_size)
+            if (offset6 > offset_size)
             {
                 bw.Write((uint)(offset6 + off_mod));
             }
